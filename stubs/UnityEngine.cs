@@ -20,7 +20,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
         HideAndDontSave = 1,
     }
 
