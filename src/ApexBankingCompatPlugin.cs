@@ -3,7 +3,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using System.Collections;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace ApexBankingCompatPatch
@@ -166,7 +165,7 @@ namespace ApexBankingCompatPatch
             // spawning.
             text.Append(" Modules=").Append(Get<int>(gen, "ModulesSpawned")).Append("/").Append(Get<int>(gen, "ModuleAmount"));
             text.Append(" ModulesReadyPlayers=").Append(Get<int>(gen, "ModulesReadyPlayers"));
-            var mapPoints = Get<System.Collections.IList>(gen, "LevelPathPoints");
+            var mapPoints = Get<IList>(gen, "LevelPathPoints");
             text.Append(" LevelPathPoints=").Append(mapPoints == null ? "null" : mapPoints.Count.ToString());
 
             if (ValuableDirector.instance != null)
@@ -178,7 +177,7 @@ namespace ApexBankingCompatPatch
 
             if (GameDirector.instance != null)
             {
-                var players = Get<System.Collections.IList>(GameDirector.instance, "PlayerList");
+                var players = Get<IList>(GameDirector.instance, "PlayerList");
                 text.Append(" PlayerList=").Append(players == null ? "null" : players.Count.ToString());
                 text.Append(" GameState=").Append(Get<object>(GameDirector.instance, "currentState"));
             }

@@ -1,4 +1,5 @@
 using HarmonyLib;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace ApexBankingCompatPatch
@@ -49,7 +50,7 @@ namespace ApexBankingCompatPatch
 
             // The previous level is left out first so the same level is not chosen twice in a row.
             var excluded = Traverse.Create(run).Field("previousRunLevel").GetValue() as Level;
-            var candidates = new System.Collections.Generic.List<Level>();
+            var candidates = new List<Level>();
             foreach (var level in run.levels)
             {
                 if (!IsBroken(level) && level != excluded)
@@ -76,7 +77,7 @@ namespace ApexBankingCompatPatch
                 return;
             }
 
-            var replacement = candidates[UnityEngine.Random.Range(0, candidates.Count)];
+            var replacement = candidates[Random.Range(0, candidates.Count)];
             ApexBankingCompatPlugin.Log.LogWarning(
                 $"[Fix] {run.levelCurrent.name} has no start rooms; picked {replacement.name} instead.");
             run.levelCurrent = replacement;

@@ -26,7 +26,7 @@ namespace ApexBankingCompatPatch
             return TargetMethods().GetEnumerator().MoveNext();
         }
 
-        static System.Exception Finalizer(System.Exception __exception, object __instance)
+        static Exception Finalizer(Exception __exception, object __instance)
         {
             if (__exception == null || !ApexBankingCompatPlugin.GuardBrokenText.Value)
             {
