@@ -165,8 +165,8 @@ namespace ApexBankingCompatPatch
             // spawning.
             text.Append(" Modules=").Append(Get<int>(gen, "ModulesSpawned")).Append("/").Append(Get<int>(gen, "ModuleAmount"));
             text.Append(" ModulesReadyPlayers=").Append(Get<int>(gen, "ModulesReadyPlayers"));
-            var mapPoints = Get<IList>(gen, "LevelPathPoints");
-            text.Append(" LevelPathPoints=").Append(mapPoints == null ? "null" : mapPoints.Count.ToString());
+            var pathPoints = Get<IList>(gen, "LevelPathPoints");
+            text.Append(" LevelPathPoints=").Append(pathPoints == null ? "null" : pathPoints.Count.ToString());
 
             if (ValuableDirector.instance != null)
             {
